@@ -19,7 +19,7 @@ namespace Updater
             var info = new ProcessStartInfo
             {
                 FileName = Environment.Is64BitOperatingSystem ? @"aria2\x64\aria2c.exe" : @"aria2\x86\aria2c.exe",
-                Arguments = "\"" + (uri ?? string.Empty).Replace("\"", string.Empty) + "\"" + @" -s 2 -x 2 -d Resources -l Log\aria2c.log --log-level notice",
+                Arguments = "\"" + (uri ?? string.Empty).Replace("\"", string.Empty) + "\"" + @" -s 2 -x 2 -d Resources -l Log/aria2c.log --log-level notice",
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             var aria2 = Process.Start(info);
@@ -50,7 +50,7 @@ namespace Updater
             {
                 var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit };
                 XElement file;
-                using (var reader = XmlReader.Create("http://updates.example/Tools/Updater/Update.php?version="
+                using (var reader = XmlReader.Create(Properties.Settings.Default.UpdateSelfUri
                     + Resource.ProductVersion, settings))
                 {
                     file = XElement.Load(reader);
@@ -61,7 +61,7 @@ namespace Updater
                     var f = Download(file.Attribute("Uri").Value);
                     if (!string.IsNullOrEmpty(f))
                     {
-                        var d = "Resources\\Updater";
+                        var d = "Resources/Updater";
                         if (Directory.Exists(d))
                             Directory.Delete(d, true);
                         if (Unzip(f, d) == 0)

@@ -63,7 +63,7 @@ namespace Updater
                     {
                         if(Path.GetExtension(Resource.FilePath).Equals(".zip", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(Resource.FilePath).Equals(".7z", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(Resource.FilePath).Equals(".rar", StringComparison.OrdinalIgnoreCase))
                         {
-                            string dir = @"Resources\" + Path.GetFileNameWithoutExtension(Resource.FilePath);
+                            string dir = @"Resources/" + Path.GetFileNameWithoutExtension(Resource.FilePath);
                             if(Directory.Exists(dir)) Directory.Delete(dir, true);
                             if(DoWork.Unzip(Resource.FilePath, dir) == 0)
                             {

@@ -176,7 +176,7 @@ namespace Updater
                         Path.GetExtension(Resource.FilePath).Equals(".7z", StringComparison.OrdinalIgnoreCase) ||
                         Path.GetExtension(Resource.FilePath).Equals(".rar", StringComparison.OrdinalIgnoreCase))
                     {
-                        dir = "Resources\\" + Path.GetFileNameWithoutExtension(Resource.FilePath);
+                        dir = "Resources/" + Path.GetFileNameWithoutExtension(Resource.FilePath);
                         if (Directory.Exists(dir))
                             Directory.Delete(dir, true);
 

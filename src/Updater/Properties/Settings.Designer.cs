@@ -12,5 +12,14 @@ namespace Updater.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://updates.example/Tools/Updater/Update.php?version=")]
+        public string UpdateSelfUri {
+            get {
+                return ((string)(this["UpdateSelfUri"]));
+            }
+        }
     }
 }

@@ -1,0 +1,1 @@
+<Update Version="0.9" Uri=""/>
