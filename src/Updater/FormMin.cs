@@ -128,7 +128,11 @@ namespace Updater
             string temp = Path.GetTempFileName();
             string extension = Path.GetExtension(Resource.Uri);
             if(extension.Equals(".xml", StringComparison.OrdinalIgnoreCase)) Resource.GetFormat = Resource.InfoFormat.Xml;
-            else if(extension.Equals(".ini", StringComparison.OrdinalIgnoreCase)) Resource.GetFormat = Resource.InfoFormat.Ini;
+            else if(extension.Equals(".ini", StringComparison.OrdinalIgnoreCase))
+            {
+                Resource.GetFormat = Resource.InfoFormat.Ini;
+                Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false);
+            }
             else if(extension.Equals(".json", StringComparison.OrdinalIgnoreCase)) Resource.GetFormat = Resource.InfoFormat.Json;
             else if(Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false))
             {

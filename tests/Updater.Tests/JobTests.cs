@@ -180,6 +180,15 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void MinReadsAnIniInfo()
+    {
+        var info = Serve("update.ini", $"[Update]\r\nVersion=3.1.0.0\r\nUri={ServeReplacement()}\r\n");
+        Run("/Min", "/Uri:" + info, "/Version:1.0", "/DestFileName:target.txt");
+        Assert.Equal("new", File.ReadAllText(InApp("target.txt")));
+        Assert.True(Recorded(info));
+    }
+
+    [Fact]
     public void NewerUpdaterIsUnpackedAndCopiedOverItself()
     {
         var zip = ServeZip("self.zip", "Updater.exe", "new Updater");
