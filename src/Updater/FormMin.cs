@@ -94,7 +94,7 @@ namespace Updater
                     {
                         if(Path.GetExtension(Resource.FilePath).Equals(".zip", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(Resource.FilePath).Equals(".7z", StringComparison.OrdinalIgnoreCase) || Path.GetExtension(Resource.FilePath).Equals(".rar", StringComparison.OrdinalIgnoreCase))
                         {
-                            string dir = string.Empty;
+                            string dir = @"Resources/" + Path.GetFileNameWithoutExtension(Resource.FilePath);
                             if(DoWork.Unzip(Resource.FilePath, dir) == 0)
                             {
                                 string[] filea = Directory.GetFiles(dir, "*.exe", SearchOption.TopDirectoryOnly);

@@ -218,7 +218,7 @@ namespace Updater
                         Path.GetExtension(Resource.FilePath).Equals(".7z", StringComparison.OrdinalIgnoreCase) ||
                         Path.GetExtension(Resource.FilePath).Equals(".rar", StringComparison.OrdinalIgnoreCase))
                     {
-                        string dir = "";
+                        string dir = "Resources/" + Path.GetFileNameWithoutExtension(Resource.FilePath);
                         if (DoWork.Unzip(Resource.FilePath, dir) == 0)
                         {
                             var files = Directory.GetFiles(dir, "*.exe", SearchOption.TopDirectoryOnly);

@@ -139,6 +139,15 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void ReplaceFormatCopiesTheExeOfAnArchive()
+    {
+        File.WriteAllText(InApp("target.exe"), "old");
+        var info = Serve("update.ini", $"[Update]\r\nVersion=3.1.0.0\r\nUri={ServeZip("app.zip", "app.exe", "new")}\r\n");
+        Run("/Uri:" + info, "/Version:1.0", "/DestFileName:target.exe");
+        Assert.Equal("new", File.ReadAllText(InApp("target.exe")));
+    }
+
+    [Fact]
     public void AlreadyLatestDownloadsNothingAndRecordsTheCheck()
     {
         var info = Serve("update.xml", $"<Update Version=\"1.0\"><Uri>{ServeReplacement()}</Uri></Update>");
