@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.Xml;
@@ -133,7 +135,11 @@ namespace Updater
                 Resource.GetFormat = Resource.InfoFormat.Ini;
                 Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false);
             }
-            else if(extension.Equals(".json", StringComparison.OrdinalIgnoreCase)) Resource.GetFormat = Resource.InfoFormat.Json;
+            else if(extension.Equals(".json", StringComparison.OrdinalIgnoreCase))
+            {
+                Resource.GetFormat = Resource.InfoFormat.Json;
+                Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false);
+            }
             else if(Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false))
             {
                 string text = File.ReadAllText(temp);
@@ -152,7 +158,9 @@ namespace Updater
             }
             else if(Resource.GetFormat == Resource.InfoFormat.Json)
             {
-                return;
+                var json = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(temp));
+                Resource.NewVersion = Version.Parse((string)json["Version"]);
+                Resource.NewFileUri = (string)json["Uri"];
             }
             else if(Resource.GetFormat == Resource.InfoFormat.Ini)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -10,6 +11,7 @@ using System.Net;
 using System.Drawing;
 using System.Text;
 using System.Threading;
+using System.Web.Script.Serialization;
 
 namespace Updater
 {
@@ -268,7 +270,10 @@ namespace Updater
                 Net.HttpDownloadToFile(Resource.Uri, file, FileMode.Create, false);
             }
             else if (ext.Equals(".json", StringComparison.OrdinalIgnoreCase))
+            {
                 Resource.GetFormat = Resource.InfoFormat.Json;
+                Net.HttpDownloadToFile(Resource.Uri, file, FileMode.Create, false);
+            }
             else
             {
                 if (Net.HttpDownloadToFile(Resource.Uri, file, FileMode.Create, false))
@@ -295,7 +300,9 @@ namespace Updater
             }
             else if (Resource.GetFormat == Resource.InfoFormat.Json)
             {
-                return;
+                var v = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(file));
+                Resource.NewVersion = Version.Parse((string)v["Version"]);
+                Resource.NewFileUri = (string)v["Uri"];
             }
             else if (Resource.GetFormat == Resource.InfoFormat.Ini)
             {

@@ -198,6 +198,22 @@ public sealed class JobTests : IDisposable
     }
 
     [Fact]
+    public void NormalReadsAJsonInfo()
+    {
+        var info = Serve("update.json", $"{{\"Version\":\"2.0.0.0\",\"Uri\":\"{ServeReplacement()}\"}}");
+        Run("/Uri:" + info, "/Version:1.0", "/DestFileName:target.txt");
+        Assert.Equal("new", File.ReadAllText(InApp("target.txt")));
+    }
+
+    [Fact]
+    public void MinReadsAJsonInfoFoundFromItsContent()
+    {
+        var info = Serve("info", $"{{\"Version\":\"2.0.0.0\",\"Uri\":\"{ServeReplacement()}\"}}");
+        Run("/Min", "/Uri:" + info, "/Version:1.0", "/DestFileName:target.txt");
+        Assert.Equal("new", File.ReadAllText(InApp("target.txt")));
+    }
+
+    [Fact]
     public void NewerUpdaterIsUnpackedAndCopiedOverItself()
     {
         var zip = ServeZip("self.zip", "Updater.exe", "new Updater");
