@@ -99,7 +99,7 @@ namespace Updater
                 var version = regkey.GetValue("CurrentVersion", string.Empty).ToString();
                 if (!string.IsNullOrWhiteSpace(version))
                 {
-                    regkey = regkey.OpenSubKey(version).OpenSubKey("Main");
+                    regkey = regkey.OpenSubKey(version)?.OpenSubKey("Main");
                     if (regkey != null)
                     {
                         version = regkey.GetValue("PathToExe", string.Empty).ToString();

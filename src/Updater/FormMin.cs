@@ -133,7 +133,7 @@ namespace Updater
             else if(extension.Equals(".ini", StringComparison.OrdinalIgnoreCase))
             {
                 Resource.GetFormat = Resource.InfoFormat.Ini;
-                Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false);
+                if(!Net.HttpDownloadToFile(Resource.Uri, temp, FileMode.Create, false)) throw new WebException("下载更新信息失败。");
             }
             else if(extension.Equals(".json", StringComparison.OrdinalIgnoreCase))
             {
@@ -168,6 +168,7 @@ namespace Updater
                 if(API.GetPrivateProfileStringW("Update", "Version", "0.0.0.0", sb, sb.Capacity, temp) > 0) Resource.NewVersion = Version.Parse(sb.ToString());
                 if(API.GetPrivateProfileStringW("Update", "Uri", "", sb, sb.Capacity, temp) > 0) Resource.NewFileUri = sb.ToString();
             }
+            File.Delete(temp);
         }
 
         private void backgroundWorker1_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)

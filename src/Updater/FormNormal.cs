@@ -267,7 +267,8 @@ namespace Updater
             else if (ext.Equals(".ini", StringComparison.OrdinalIgnoreCase))
             {
                 Resource.GetFormat = Resource.InfoFormat.Ini;
-                Net.HttpDownloadToFile(Resource.Uri, file, FileMode.Create, false);
+                if (!Net.HttpDownloadToFile(Resource.Uri, file, FileMode.Create, false))
+                    throw new WebException("下载更新信息失败。");
             }
             else if (ext.Equals(".json", StringComparison.OrdinalIgnoreCase))
             {
@@ -314,6 +315,7 @@ namespace Updater
                     sb, sb.Capacity, file) > 0)
                     Resource.NewFileUri = sb.ToString();
             }
+            File.Delete(file);
         }
 
         private void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
@@ -341,6 +343,7 @@ namespace Updater
                     API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, DateTime.Now.ToString("yyyy-M-d H:mm:ss"), Path.GetFullPath("Updater.ini"));
                 }
 
+                if (richTextBox1.Text.Length > 0) richTextBox1.AppendText("\r\n");
                 this.AppendLog(Resource.Uri + "\r\n" + e.Error.ToString() + "\r\n", Color.Red);
 
                 progressBar1.Style = ProgressBarStyle.Blocks;

@@ -101,14 +101,16 @@ namespace Updater
                 using (FileStream fileStream = new FileStream(fileName, fileMode))
                 {
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    if (response.ContentLength == 0)
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        return false;
-                    }
+                        if (response.ContentLength == 0)
+                        {
+                            return false;
+                        }
 
-                    // 读取下载文件 写入临时目录
-                    response.GetResponseStream().CopyTo(fileStream);
+                        // 读取下载文件 写入临时目录
+                        response.GetResponseStream().CopyTo(fileStream);
+                    }
                 }
 
                 return true;

@@ -90,7 +90,7 @@ public sealed class JobTests : IDisposable
     bool Recorded(string uri) => File.Exists(InApp("Updater.ini")) &&
         File.ReadAllLines(InApp("Updater.ini")).SkipWhile(l => l != "[LastUpdate]").Any(l => l.StartsWith(Key(uri) + "="));
 
-    (int Code, string Errors) Run(params string[] args)
+    Process Start(string[] args)
     {
         var info = new ProcessStartInfo("mono") { WorkingDirectory = app, RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add("Updater.exe");
@@ -98,7 +98,12 @@ public sealed class JobTests : IDisposable
         info.Environment["PATH"] = Path.Combine(Root, "stubs") + ":" + info.Environment["PATH"];
         info.Environment["MONO_IOMAP"] = "all";
         info.Environment["LD_PRELOAD"] = InApp("kernel32.so");
-        using var updater = Process.Start(info)!;
+        return Process.Start(info)!;
+    }
+
+    (int Code, string Errors) Run(params string[] args)
+    {
+        using var updater = Start(args);
         var output = updater.StandardOutput.ReadToEndAsync();
         var errors = updater.StandardError.ReadToEndAsync();
         if (!updater.WaitForExit(60000))
@@ -195,6 +200,21 @@ public sealed class JobTests : IDisposable
         Run("/Min", "/Uri:" + info, "/Version:1.0", "/DestFileName:target.txt");
         Assert.Equal("new", File.ReadAllText(InApp("target.txt")));
         Assert.True(Recorded(info));
+    }
+
+    [Fact]
+    public void AnIniInfoThatFailsToDownloadIsShownAsAnError()
+    {
+        void StaysOpenOnTheError(params string[] args)
+        {
+            using var updater = Start(args);
+            Assert.False(updater.WaitForExit(5000), "it ended as if it were up to date");
+            updater.Kill(true);
+        }
+        StaysOpenOnTheError("/Uri:" + Serve("update.ini", ""), "/Version:1.0");
+        StaysOpenOnTheError("/Min", "/Uri:" + Serve("min.ini", ""), "/Version:1.0");
+        Assert.Contains("GET /update.ini", Requests);
+        Assert.Contains("GET /min.ini", Requests);
     }
 
     [Fact]

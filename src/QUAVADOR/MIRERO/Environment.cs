@@ -114,6 +114,7 @@ namespace QUAVADOR.MIRERO
                     var pro = System.Diagnostics.Process.Start(info);
                     pro.WaitForExit();
                     var output = pro.StandardOutput.ReadToEnd();
+                    pro.Dispose();
                     output = output.Remove(output.IndexOf(']')).Remove(0, output.IndexOf('[') + 1);
                     output = output.Remove(0, output.IndexOf(' ')).Trim();
                     var cmdFileVersion = Version.Parse(output);
