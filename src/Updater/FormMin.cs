@@ -70,8 +70,8 @@ namespace Updater
                             if(DoWork.Unzip(Resource.FilePath, dir) == 0)
                             {
                                 File.Delete(Resource.FilePath);
-                                string[] filea = Directory.GetFiles(dir, "*.exe", SearchOption.TopDirectoryOnly);
-                                if(filea.Length > 0) Resource.FilePath = filea[filea.Length - 1];
+                                string[] files = Directory.GetFiles(dir, "*.exe", SearchOption.TopDirectoryOnly);
+                                if(files.Length > 0) Resource.FilePath = files[files.Length - 1];
                                 else
                                 {
                                     return;
@@ -99,8 +99,8 @@ namespace Updater
                             string dir = @"Resources/" + Path.GetFileNameWithoutExtension(Resource.FilePath);
                             if(DoWork.Unzip(Resource.FilePath, dir) == 0)
                             {
-                                string[] filea = Directory.GetFiles(dir, "*.exe", SearchOption.TopDirectoryOnly);
-                                if(filea.Length > 0) Resource.FilePath = filea[0];
+                                string[] files = Directory.GetFiles(dir, "*.exe", SearchOption.TopDirectoryOnly);
+                                if(files.Length > 0) Resource.FilePath = files[0];
                                 else
                                 {
                                     return;
