@@ -142,7 +142,7 @@ namespace Updater
                     if (ex.InnerException is SocketException)
                     {
                         SocketException socketException = ex.InnerException as SocketException;
-                        if (socketException.ErrorCode == 10061)
+                        if (socketException.SocketErrorCode == SocketError.ConnectionRefused)
                         {
                             ProcessStartInfo processStart = new ProcessStartInfo("rundll32.exe", "inetcpl.cpl LaunchConnectionDialog");
                             processStart.WindowStyle = ProcessWindowStyle.Hidden;
