@@ -122,7 +122,7 @@ namespace Updater
 
             // 写入文件
             if(!File.Exists("Updater.ini")) File.AppendAllText("Updater.ini", "", Encoding.Unicode);
-            API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, DateTime.Now.ToString("yyyy-M-d H:mm:ss"), Path.GetFullPath("Updater.ini"));
+            API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, QUAVADOR.MIRERO.Environment.GetShortTime(), Path.GetFullPath("Updater.ini"));
         }
 
         private void GetUpdateInfo()
@@ -182,7 +182,7 @@ namespace Updater
                 if(e.Error is WebException)
                 {
                     if(!File.Exists("Updater.ini")) File.AppendAllText("Updater.ini", "", Encoding.Unicode);
-                    API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, DateTime.Now.ToString("yyyy-M-d H:mm:ss"), Path.GetFullPath("Updater.ini"));
+                    API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, QUAVADOR.MIRERO.Environment.GetShortTime(), Path.GetFullPath("Updater.ini"));
                 }
                 progressBar1.Style = ProgressBarStyle.Blocks;
                 progressBar1.Value = 100;

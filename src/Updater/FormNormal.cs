@@ -140,7 +140,7 @@ namespace Updater
                 if (!System.IO.File.Exists("Updater.ini"))
                     System.IO.File.AppendAllText("Updater.ini", "", Encoding.Unicode);
 
-                API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, DateTime.Now.ToString("yyyy-M-d H:mm:ss"), Path.GetFullPath("Updater.ini"));
+                API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, QUAVADOR.MIRERO.Environment.GetShortTime(), Path.GetFullPath("Updater.ini"));
 
                 this.backgroundWorker1.ReportProgress(-1, "当前版本已经是最新版，不需要更新。");
                 return;
@@ -253,7 +253,7 @@ namespace Updater
             if (!System.IO.File.Exists("Updater.ini"))
                 System.IO.File.AppendAllText("Updater.ini", "", Encoding.Unicode);
 
-            API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, DateTime.Now.ToString("yyyy-M-d H:mm:ss"), Path.GetFullPath("Updater.ini"));
+            API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, QUAVADOR.MIRERO.Environment.GetShortTime(), Path.GetFullPath("Updater.ini"));
 
             this.backgroundWorker1.ReportProgress(-1, "更新完成。");
         }
@@ -340,7 +340,7 @@ namespace Updater
                     if (!System.IO.File.Exists("Updater.ini"))
                         System.IO.File.AppendAllText("Updater.ini", "", Encoding.Unicode);
 
-                    API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, DateTime.Now.ToString("yyyy-M-d H:mm:ss"), Path.GetFullPath("Updater.ini"));
+                    API.WritePrivateProfileStringW("LastUpdate", Resource.UpdateHash, QUAVADOR.MIRERO.Environment.GetShortTime(), Path.GetFullPath("Updater.ini"));
                 }
 
                 if (richTextBox1.Text.Length > 0) richTextBox1.AppendText("\r\n");
