@@ -203,7 +203,6 @@ namespace Updater
                     }
 
                     Process.Start(Resource.FilePath);
-                    Application.Exit();
                 }
                 else
                 {
